@@ -1,5 +1,5 @@
 // Stand-in for the Edge WebView2 control (package Microsoft.Web.WebView2), which has no runtime on Linux and Mono.
-// Only what SyvebexWindow uses: a page is fetched with an HTTP GET and shown as its links, nothing else; no scripts, no browser process.
+// Only what SyvebexWindow uses: a page is fetched by HTTP GET and shown as its links; no scripts, no browser process.
 using System;
 using System.Collections.Generic;
 using System.IO;

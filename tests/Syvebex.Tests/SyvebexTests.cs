@@ -78,4 +78,15 @@ public class SyvebexTests : IDisposable
         Open();
         Go(() => Web.Source = new Uri("http://members.example/app"), Ready, "/app");
     }
+
+    [Fact]
+    public void FullScreenHidesTheBarsAndComesBack()
+    {
+        Open();
+        var bounds = window.Bounds; var full = Window.GetMethod("SetFullScreen", BindingFlags.NonPublic | BindingFlags.Instance);
+        full.Invoke(window, new object[] { true });
+        Assert.Equal(FormBorderStyle.None, window.FormBorderStyle); Assert.False(Status.Visible);
+        full.Invoke(window, new object[] { false });
+        Assert.Equal(bounds, window.Bounds); Assert.True(Status.Visible);
+    }
 }
