@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
-// The jobs of shared/NOTES.md through SyvebexWindow, with the club server replacement up, under Xvfb.
+// What the program does, through SyvebexWindow, with the club server replacement up, under Xvfb.
 public class SyvebexTests : IDisposable
 {
     const string Club = "https://members.example", Ready = "DORNEREX · единый кабинет клуба";
